@@ -76,7 +76,7 @@ namespace ActivateInfo
     }
 
     /// <summary>
-    /// 本地产品激活信息存储格式V2，为单个产品的激活信息数据，与ProtAct完全类似
+    /// 本地产品激活信息存储格式V2，为单个产品的激活信息数据，与ProductActivateInfo完全类似
     /// </summary>
     [Serializable]
     public class ProductActivationInfo
